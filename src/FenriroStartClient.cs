@@ -172,9 +172,9 @@ namespace FenriRo.TeacherLive.LiveSdk
                             var bytes = new byte[1024];
                             // Each read of up to 1024 bytes is treated as one message, so the
                             // service's messages may be split or merged. A zero-length read means
-                            // the peer closed. The empty message is still passed to
-                            // ProcessMessage.
+                            // the peer closed, which ends the loop.
                             var length = _tcpClient.Client.Receive(bytes, 0, bytes.Length, SocketFlags.None);
+                            if (length == 0) break;
                             var bytesTmp = new byte[length];
                             Array.Copy(bytes, bytesTmp, length);
                             var msg = Encoding.Default.GetString(bytesTmp);
