@@ -9,22 +9,23 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
 {
     public class FenriroStartClientTests
     {
-        private static TcpListener Listen()
+        private readonly BlockingCollection<string> _messages = new BlockingCollection<string>();
+
+        private TcpListener ConnectToListener()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             FenriroStartClient.Ip = "127.0.0.1";
             FenriroStartClient.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            FenriroStartClient.ProcessMessage = _messages.Add;
+            Assert.True(FenriroStartClient.Connect());
             return listener;
         }
 
         [Fact]
         public void Connect_sends_and_receives_reconnects_and_disposes()
         {
-            var listener = Listen();
-            var messages = new BlockingCollection<string>();
-            FenriroStartClient.ProcessMessage = messages.Add;
-            Assert.True(FenriroStartClient.Connect());
+            var listener = ConnectToListener();
             using var server = listener.AcceptTcpClient();
             Assert.True(FenriroStartClient.IsConnected());
 
@@ -32,7 +33,7 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
             var buffer = new byte[16];
             Assert.Equal("hello", Encoding.UTF8.GetString(buffer, 0, server.GetStream().Read(buffer)));
             server.GetStream().Write(Encoding.UTF8.GetBytes("welcome"));
-            Assert.True(messages.TryTake(out var message, 5000));
+            Assert.True(_messages.TryTake(out var message, 5000));
             Assert.Equal("welcome", message);
 
             FenriroStartClient.Reconnect();
@@ -48,18 +49,15 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
         [Fact]
         public void When_the_service_closes_the_loop_ends_without_an_empty_message()
         {
-            var listener = Listen();
-            var messages = new BlockingCollection<string>();
-            FenriroStartClient.ProcessMessage = messages.Add;
-            Assert.True(FenriroStartClient.Connect());
+            var listener = ConnectToListener();
             using (var server = listener.AcceptTcpClient())
             {
                 server.GetStream().Write(Encoding.UTF8.GetBytes("ab"));
             }
-            Assert.True(messages.TryTake(out var message, 5000));
+            Assert.True(_messages.TryTake(out var message, 5000));
             Assert.Equal("ab", message);
             Thread.Sleep(500);
-            Assert.Empty(messages);
+            Assert.Empty(_messages);
             FenriroStartClient.Dispose();
             listener.Stop();
         }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace FenriRo.TeacherLive.LiveSdk.Tests
 {
-    public class PushTests
+    public class PushTests : IDisposable
     {
         private static readonly string[] Settings =
         {
@@ -21,6 +21,11 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
             var config = FenriroLiveSdk.GetFfConfig();
             config.Push = push;
             FenriroLiveSdk.SetFfConfig(config);
+        }
+
+        public void Dispose()
+        {
+            UsePush("FenriroStreamSignal");
         }
 
         private static string WaitForLog(string name, string text)
@@ -77,37 +82,23 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
         public void FenriroStream_push_starts_the_capture_program_and_the_stop_ends_it()
         {
             UsePush("FenriroStream");
-            try
-            {
-                FenriroLiveSdk.BeginPullMasterCapture(new PullVideoCaptureEntity { dev = "mic-\"0\"", url = "rtmp://127.0.0.1/live/c" });
-                WaitForLog("MasterStreamPush", "FenriroStreamForCapture BackWhiteBoardWindow | rtmp://127.0.0.1/live/c | mic-0");
-                var capture = Process.GetProcessesByName("FenriroStreamForCapture").Single();
+            FenriroLiveSdk.BeginPullMasterCapture(new PullVideoCaptureEntity { dev = "mic-\"0\"", url = "rtmp://127.0.0.1/live/c" });
+            WaitForLog("MasterStreamPush", "FenriroStreamForCapture BackWhiteBoardWindow | rtmp://127.0.0.1/live/c | mic-0");
+            var capture = Process.GetProcessesByName("FenriroStreamForCapture").Single();
 
-                FenriroLiveSdk.EndPullVideoCapture(true);
-                Assert.True(capture.WaitForExit(5000));
-            }
-            finally
-            {
-                UsePush("FenriroStreamSignal");
-            }
+            FenriroLiveSdk.EndPullVideoCapture(true);
+            Assert.True(capture.WaitForExit(5000));
         }
 
         [Fact]
         public void FFmpeg_push_runs_the_command_line_and_logs_what_it_prints()
         {
             UsePush("FFmpeg");
-            try
-            {
-                FenriroLiveSdk.BeginPullMasterCapture(new PullVideoCaptureEntity { dev = "mic-0", url = "rtmp://127.0.0.1/live/d" });
-                // ffmpeg reads the arguments: dshow is a Windows-only input format.
-                WaitForLog("MasterStreamPush", "Unknown input format: 'dshow'");
-                FenriroLiveSdk.EndPullVideoCapture(true);
-                Assert.True(FenriroLiveSdk.MasterFFmpegHelper.FFmpegTokenSource.IsCancellationRequested);
-            }
-            finally
-            {
-                UsePush("FenriroStreamSignal");
-            }
+            FenriroLiveSdk.BeginPullMasterCapture(new PullVideoCaptureEntity { dev = "mic-0", url = "rtmp://127.0.0.1/live/d" });
+            // ffmpeg reads the arguments: dshow is a Windows-only input format.
+            WaitForLog("MasterStreamPush", "Unknown input format: 'dshow'");
+            FenriroLiveSdk.EndPullVideoCapture(true);
+            Assert.True(FenriroLiveSdk.MasterFFmpegHelper.FFmpegTokenSource.IsCancellationRequested);
         }
     }
 }
