@@ -38,6 +38,7 @@ namespace FenriRo.TeacherLive.LiveSdk
         {
             try
             {
+                _tcpClient?.Close();
                 _tcpClient = new TcpClient(Ip, Port);
                 var outStream = _tcpClient.GetStream();
                 _br = new BinaryReader(outStream);
@@ -60,17 +61,18 @@ namespace FenriRo.TeacherLive.LiveSdk
         private static Task _receiveDataTask;
 
         /// <summary>
-        /// The started task is not stored in _receiveDataTask, so DisposeThread finds it null.
+        /// The loop reads only the connection it was started for.
         /// </summary>
         private static void IniThread()
         {            
-            Task.Factory.StartNew(ReceiveData, FenriroStartTokenSource.Token);
+            var client = _tcpClient;
+            _receiveDataTask = Task.Factory.StartNew(() => ReceiveData(client), FenriroStartTokenSource.Token);
         }
 
         /// <summary>
-        /// Cancels the old token before replacing it. The previous loop takes no token argument,
-        /// though, so it keeps running until its socket read fails after Close. Failures are only
-        /// logged, and the caller is not told.
+        /// Cancels the old token before replacing it. The previous loop reads only its own socket,
+        /// so it ends when that socket is closed. Failures are only logged, and the caller is not
+        /// told.
         /// </summary>
         public static void Reconnect()
         {
@@ -131,8 +133,7 @@ namespace FenriRo.TeacherLive.LiveSdk
 
         /// <summary>
         /// Encodes with the system ANSI code page and writes raw bytes with no length prefix or
-        /// delimiter. When disconnected, the message is dropped rather than resent after
-        /// reconnecting.
+        /// delimiter. When disconnected, it reconnects and then sends the message.
         /// </summary>
         public static void SendMsg(string message)
         {
@@ -149,6 +150,8 @@ namespace FenriRo.TeacherLive.LiveSdk
                 else
                 {
                     Reconnect();
+                    _bw.Write(data);
+                    _bw.Flush();
                 }
             }
             catch (Exception exception)
@@ -157,13 +160,14 @@ namespace FenriRo.TeacherLive.LiveSdk
             }
         }
 
-        private static void ReceiveData()
+        private static void ReceiveData(TcpClient client)
         {
             try
             {
+                var decoder = Encoding.Default.GetDecoder();
                 // Connected reflects the last socket operation, so the loop exits only after a
                 // read or write fails.
-                while (_tcpClient.Connected)
+                while (client.Connected)
                 {
                     if (_br != null)
                     {
@@ -172,20 +176,20 @@ namespace FenriRo.TeacherLive.LiveSdk
                             var bytes = new byte[1024];
                             // Each read of up to 1024 bytes is treated as one message, so the
                             // service's messages may be split or merged. A zero-length read means
-                            // the peer closed, which ends the loop.
-                            var length = _tcpClient.Client.Receive(bytes, 0, bytes.Length, SocketFlags.None);
+                            // the peer closed, which ends the loop. The decoder keeps a character
+                            // cut at the end of a read for the next one.
+                            var length = client.Client.Receive(bytes, 0, bytes.Length, SocketFlags.None);
                             if (length == 0) break;
-                            var bytesTmp = new byte[length];
-                            Array.Copy(bytes, bytesTmp, length);
-                            var msg = Encoding.Default.GetString(bytesTmp);
+                            var chars = new char[decoder.GetCharCount(bytes, 0, length)];
+                            var msg = new string(chars, 0, decoder.GetChars(bytes, 0, length, chars, 0));
 
                             Utils.WriteLog(new Exception($"接收到服务端消息：{msg}"), LogType.FenriroStart, LogName);
 
                             ProcessMessage?.Invoke(msg);                            
                         }
-                        catch (Exception)
+                        catch (Exception exception)
                         {
-                            // ignored
+                            Utils.WriteLog(exception);
                         }
                     }
                 }

@@ -97,6 +97,7 @@ namespace FenriRo.TeacherLive.LiveSdk
                 // not connected; the "reconnected" log is written either way.
                 if (!IsConnected())
                 {
+                    _tcpClient?.Close();
                     _tcpClient = new TcpClient(Ip, Port);
                     var networkStream = _tcpClient.GetStream();
                     _br = new BinaryReader(networkStream);
@@ -119,6 +120,7 @@ namespace FenriRo.TeacherLive.LiveSdk
         {
             try
             {
+                _tcpClient?.Close();
                 _tcpClient = new TcpClient(Ip, Port);
                 var networkStream = _tcpClient.GetStream();
                 _br = new BinaryReader(networkStream);
@@ -149,12 +151,14 @@ namespace FenriRo.TeacherLive.LiveSdk
 
         private static void IniThread()
         {
-            // Drops only tasks that have already finished; a task that is still running keeps its
-            // reference and a second one is started beside it.
+            // Drops only tasks that have already finished. Tasks still running use only the
+            // connection they were started for, which Connect and Reconnect close, so they end.
             DisposeThread();
+            var client = _tcpClient;
+            var br = _br;
             //开启线程接收用户端数据
-            _receiveDataTask = Task.Factory.StartNew(ReceiveData, FenriroStreamTokenSource.Token);
-            _sendHeartTask = Task.Factory.StartNew(SendHeart, FenriroStreamTokenSource.Token);
+            _receiveDataTask = Task.Factory.StartNew(() => ReceiveData(client, br), FenriroStreamTokenSource.Token);
+            _sendHeartTask = Task.Factory.StartNew(() => SendHeart(client), FenriroStreamTokenSource.Token);
         }
 
         private static void DisposeThread()
@@ -185,16 +189,16 @@ namespace FenriRo.TeacherLive.LiveSdk
 
 
         /// <summary>
-        /// Sends one frame every 10 seconds while the socket reports connected; the first heartbeat
-        /// goes out 10 seconds after start.
+        /// Sends one frame every 10 seconds while its connection reports connected and is still the
+        /// current one; the first heartbeat goes out 10 seconds after start.
         /// </summary>
-        private static void SendHeart()
+        private static void SendHeart(TcpClient client)
         {
-            if (_tcpClient != null)
-                while (_tcpClient.Connected)
+            if (client != null)
+                while (client.Connected)
                 {
                     Thread.Sleep(10000);
-                    SendMsg("heartbeat", "heartbeat");
+                    if (client == _tcpClient) SendMsg("heartbeat", "heartbeat");
                 }
         }
 
@@ -311,21 +315,21 @@ namespace FenriRo.TeacherLive.LiveSdk
         /// Each reply has an 8-byte header whose second int is the body length. The body holds an
         /// action length and action, then a message length and message.
         /// </summary>
-        private static void ReceiveData()
+        private static void ReceiveData(TcpClient client, BinaryReader br)
         {
             try
             {
-                while (_tcpClient.Connected)
-                    if (_br != null)
+                while (client.Connected)
+                    if (br != null)
                         try
                         {
-                            var rbuf = ReadExact(_br, 8);
+                            var rbuf = ReadExact(br, 8);
                             // Null means the stream closed before a full header arrived, which
                             // ends the loop.
                             if (rbuf == null) break;
                             var jsonLen = BytesToInt(rbuf, 4);
                             if (jsonLen < 0) break;
-                            var jsonBuff = ReadExact(_br, jsonLen);
+                            var jsonBuff = ReadExact(br, jsonLen);
                             if (jsonBuff == null) break;
                             // A body too short for the two length fields is skipped; it has still
                             // been read, so framing stays aligned.
@@ -346,8 +350,9 @@ namespace FenriRo.TeacherLive.LiveSdk
                                 Status = recevMsg
                             });
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Utils.WriteLog(ex);
                         }
             }
             catch (Exception ex)

@@ -60,6 +60,12 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
             _client.GetStream().Write(frame);
         }
 
+        public void WaitForHeartbeat()
+        {
+            for (var i = 0; i < 150 && Heartbeats == 0; i++) Thread.Sleep(100);
+            Assert.True(Heartbeats >= 1, "no heartbeat came");
+        }
+
         public void DropClient()
         {
             _client.Close();

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -47,17 +48,40 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
         }
 
         [Fact]
-        public void When_the_service_closes_the_loop_ends_without_an_empty_message()
+        public void A_character_cut_between_reads_is_decoded_whole_and_a_close_ends_the_loop_without_an_empty_message()
         {
             var listener = ConnectToListener();
             using (var server = listener.AcceptTcpClient())
             {
-                server.GetStream().Write(Encoding.UTF8.GetBytes("ab"));
+                var bytes = Encoding.UTF8.GetBytes("aé");
+                server.GetStream().Write(bytes, 0, 2);
+                Thread.Sleep(200);
+                server.GetStream().Write(bytes, 2, 1);
             }
-            Assert.True(_messages.TryTake(out var message, 5000));
-            Assert.Equal("ab", message);
+            Assert.True(_messages.TryTake(out var first, 5000));
+            Assert.True(_messages.TryTake(out var second, 5000));
+            Assert.Equal(("a", "é"), (first, second));
             Thread.Sleep(500);
             Assert.Empty(_messages);
+            FenriroStartClient.Dispose();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void After_Reconnect_only_one_loop_reads_the_new_connection()
+        {
+            var listener = ConnectToListener();
+            using var first = listener.AcceptTcpClient();
+            FenriroStartClient.ProcessMessage = message => { if (message != "three") Thread.Sleep(500); _messages.Add(message); };
+            first.GetStream().Write(Encoding.UTF8.GetBytes("one"));
+            Thread.Sleep(100);
+            FenriroStartClient.Reconnect();
+            using var second = listener.AcceptTcpClient();
+            Thread.Sleep(600);
+            second.GetStream().Write(Encoding.UTF8.GetBytes("two"));
+            Thread.Sleep(100);
+            second.GetStream().Write(Encoding.UTF8.GetBytes("three"));
+            Assert.Equal(new[] { "one", "two", "three" }, _messages.GetConsumingEnumerable(new CancellationTokenSource(5000).Token).Take(3));
             FenriroStartClient.Dispose();
             listener.Stop();
         }

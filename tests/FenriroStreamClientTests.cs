@@ -42,7 +42,7 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
         }
 
         [Fact]
-        public void Reconnect_after_the_service_drops_the_connection_repeats_the_handshake()
+        public void Reconnect_after_the_service_drops_the_connection_repeats_the_handshake_and_one_heartbeat_loop_goes_on()
         {
             using var service = new FakeStreamService();
             service.ConnectClient();
@@ -59,6 +59,10 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
             Assert.True(FenriroStreamClient.IsConnected());
             Assert.Equal("check_key", service.Next().Action);
             Assert.Equal(2, service.Connections);
+            // The first connection's heartbeat loop ends with it; only the new one beats.
+            service.WaitForHeartbeat();
+            Thread.Sleep(3000);
+            Assert.Equal(1, service.Heartbeats);
         }
 
         [Fact]
@@ -66,8 +70,7 @@ namespace FenriRo.TeacherLive.LiveSdk.Tests
         {
             using var service = new FakeStreamService();
             service.ConnectClient();
-            Thread.Sleep(10500);
-            Assert.True(service.Heartbeats >= 1);
+            service.WaitForHeartbeat();
         }
     }
 }
