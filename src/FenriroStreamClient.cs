@@ -259,21 +259,19 @@ namespace FenriRo.TeacherLive.LiveSdk
                 var fenriro = new byte[] { 88, 84, 72, 75 };
                 // Encoding.Default is the machine's ANSI code page, so both sides need the same
                 // code page for non-ASCII text.
-                var sbuf = Encoding.Default.GetBytes(message);
-                int msgLen = Encoding.Default.GetBytes(action).Length;
-                int jsonLen = sbuf.Length;
+                var messageBuff = Encoding.Default.GetBytes(message);
+                var actionBuff = Encoding.Default.GetBytes(action);
                 // The total counts both payloads plus the two 4-byte length fields but not the
                 // magic or the total itself; e.g. action "heartbeat" (9) and message "heartbeat"
                 // (9) give 26.
-                var length = IntToBytes(sbuf.Length + msgLen + 8);
-                var actionSlenth = IntToBytes(msgLen);
-                var actionBuff = Encoding.Default.GetBytes(action);
-                var jsonSlenth = IntToBytes(jsonLen);
-                var send_data = fenriro.Concat(length).Concat(actionSlenth).Concat(actionBuff)
-                    .Concat(jsonSlenth).Concat(sbuf).ToArray();
+                var length = IntToBytes(messageBuff.Length + actionBuff.Length + 8);
+                var actionLength = IntToBytes(actionBuff.Length);
+                var messageLength = IntToBytes(messageBuff.Length);
+                var sendData = fenriro.Concat(length).Concat(actionLength).Concat(actionBuff)
+                    .Concat(messageLength).Concat(messageBuff).ToArray();
                 if (_tcpClient != null && _tcpClient.Connected)
                 {
-                    _bw.Write(send_data);
+                    _bw.Write(sendData);
                     _bw.Flush();
                 }
                 else
