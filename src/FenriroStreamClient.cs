@@ -321,31 +321,31 @@ namespace FenriRo.TeacherLive.LiveSdk
                     if (br != null)
                         try
                         {
-                            var rbuf = ReadExact(br, 8);
+                            var header = ReadExact(br, 8);
                             // Null means the stream closed before a full header arrived, which
                             // ends the loop.
-                            if (rbuf == null) break;
-                            var jsonLen = BytesToInt(rbuf, 4);
-                            if (jsonLen < 0) break;
-                            var jsonBuff = ReadExact(br, jsonLen);
-                            if (jsonBuff == null) break;
+                            if (header == null) break;
+                            var bodyLength = BytesToInt(header, 4);
+                            if (bodyLength < 0) break;
+                            var body = ReadExact(br, bodyLength);
+                            if (body == null) break;
                             // A body too short for the two length fields is skipped; it has still
                             // been read, so framing stays aligned.
-                            if (jsonLen < 8) continue;
-                            var actionSlenth = BytesToInt(jsonBuff, 0);
+                            if (bodyLength < 8) continue;
+                            var actionLength = BytesToInt(body, 0);
                             // Rejects an action length that would run past the message length
                             // field.
-                            if (actionSlenth < 0 || actionSlenth > jsonLen - 8) continue;
-                            var recevAction = Encoding.Default.GetString(jsonBuff, 4, actionSlenth);
-                            var msgLen = BytesToInt(jsonBuff, actionSlenth + 4);
+                            if (actionLength < 0 || actionLength > bodyLength - 8) continue;
+                            var action = Encoding.Default.GetString(body, 4, actionLength);
+                            var messageLength = BytesToInt(body, actionLength + 4);
                             // Rejects a message length that would run past the end of the body.
-                            if (msgLen < 0 || msgLen > jsonLen - 8 - actionSlenth) continue;
-                            var recevMsg = Encoding.Default.GetString(jsonBuff, actionSlenth + 8, msgLen);
+                            if (messageLength < 0 || messageLength > bodyLength - 8 - actionLength) continue;
+                            var message = Encoding.Default.GetString(body, actionLength + 8, messageLength);
                             SetLog?.Invoke(new StreamMessage
                             {
-                                Action = recevAction,
-                                Message = recevMsg,
-                                Status = recevMsg
+                                Action = action,
+                                Message = message,
+                                Status = message
                             });
                         }
                         catch (Exception ex)
