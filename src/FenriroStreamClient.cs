@@ -58,12 +58,12 @@ namespace FenriRo.TeacherLive.LiveSdk
                 // Polls up to 40 SpinOnce rounds for the process to show up; SpinWait yields or
                 // sleeps more as the count grows, so this is a short bounded wait, and false means
                 // it never appeared.
-                var t = 40;
-                var s = new SpinWait();
-                while (t-- > 0)
+                var attempts = 40;
+                var spinWait = new SpinWait();
+                while (attempts-- > 0)
                 {
                     if (Process.GetProcessesByName("fenriroStream").Any()) return true;
-                    s.SpinOnce();
+                    spinWait.SpinOnce();
                 }
                 return false;
             }
@@ -82,10 +82,10 @@ namespace FenriRo.TeacherLive.LiveSdk
         {
             var processesByName = Process.GetProcessesByName("fenriroStream");
             if (processesByName.Any())
-                foreach (var t in processesByName)
+                foreach (var process in processesByName)
                 {
-                    t.Kill();
-                    t.Dispose();
+                    process.Kill();
+                    process.Dispose();
                 }
         }
 
