@@ -9,8 +9,8 @@ using Fenriro.Infrastructure.Common;
 namespace FenriRo.TeacherLive.LiveSdk
 {
     /// <summary>
-    /// A single shared TCP connection to the helper service at Ip:Port. Set Ip and Port before
-    /// Connect.
+    /// A single shared TCP connection to the FenriroStart service at Ip:Port. Set Ip and Port
+    /// before Connect.
     /// </summary>
     public static class FenriroStartClient
     {
@@ -40,9 +40,9 @@ namespace FenriRo.TeacherLive.LiveSdk
             {
                 _tcpClient?.Close();
                 _tcpClient = new TcpClient(Ip, Port);
-                var outStream = _tcpClient.GetStream();
-                _br = new BinaryReader(outStream);
-                _bw = new BinaryWriter(outStream);
+                var networkStream = _tcpClient.GetStream();
+                _br = new BinaryReader(networkStream);
+                _bw = new BinaryWriter(networkStream);
 
                 Utils.WriteLog(new Exception($"已连接到服务端{Ip}:{Port}"), LogType.FenriroStart, LogName);
 
@@ -82,9 +82,9 @@ namespace FenriRo.TeacherLive.LiveSdk
                 FenriroStartTokenSource = new CancellationTokenSource();
                 _tcpClient?.Close();
                 _tcpClient = new TcpClient(Ip, Port);
-                var outStream = _tcpClient.GetStream();
-                _br = new BinaryReader(outStream);
-                _bw = new BinaryWriter(outStream);
+                var networkStream = _tcpClient.GetStream();
+                _br = new BinaryReader(networkStream);
+                _bw = new BinaryWriter(networkStream);
 
                 Utils.WriteLog(new Exception($"已连接到服务端{Ip}:{Port}"), LogType.FenriroStart, LogName);
 
